@@ -34,6 +34,9 @@ public sealed class StoredPointDef
     public int DefVersion { get; set; } = 1;
     public Guid PointId { get; set; }
     public string DisplayName { get; set; } = string.Empty;
+    public string Key { get; set; } = string.Empty;
+    public string ModulePath { get; set; } = string.Empty;
+    public List<string> AxisPaths { get; set; } = new();
     public PointPurpose Purpose { get; set; } = PointPurpose.Operation;
     public PointDefStatus Status { get; set; } = PointDefStatus.Draft;
     public string EquipmentScope { get; set; } = string.Empty;

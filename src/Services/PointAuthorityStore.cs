@@ -1,9 +1,9 @@
 using System.Collections.Concurrent;
 using System.IO;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Core.Models;
-using BRAVANIA.Machine.Configuration;
-using BRAVANIA.Motion.Models;
+using SDM.Core.Abstractions;
+using SDM.Core.Models;
+using SDM.Machine.Configuration;
+using SDM.Motion.Models;
 using Plugin.Platform.Point.Models;
 
 namespace Plugin.Platform.Point.Services;

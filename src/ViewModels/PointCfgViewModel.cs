@@ -596,7 +596,7 @@ public class PointCfgViewModel : ObservableObject
                     ExecutionGroup = execution.ExecutionGroup,
                     ExecutionMode = execution.ExecutionOrder == 0 && execution.ExecutionGroup == 0
                         ? PointCoordinateExecutionMode.Parallel
-                        : PointCoordinateExecutionMode.Sequential
+                        : PointCoordinateExecutionMode.Sequence
                 });
             }
 

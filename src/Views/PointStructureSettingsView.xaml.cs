@@ -740,7 +740,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
             {
                 DisplayName = string.IsNullOrWhiteSpace(io.Name) ? io.Code : io.Code + " · " + io.Name,
                 Icon = "Point",
-                Kind = isInput ? TreeNodeKind.Input : TreeNodeKind.Output,
+                Kind = isInput ? TreeNodeKind.InputIo : TreeNodeKind.OutputIo,
                 Io = io,
                 ModuleId = module.Id
             });

@@ -5,10 +5,10 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Input;
 using Plugin.Platform.Point.ViewModels;
 using Prism.Dialogs;
-using BRAVANIA.Motion.Models;
-using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Dialogs;
-using BRAVANIA.Core.Abstractions;
+using SDM.Motion.Models;
+using SDM.UI.Foundation;
+using SDM.UI.Foundation.Dialogs;
+using SDM.Core.Abstractions;
 
 namespace Plugin.Platform.Point.Views;
 

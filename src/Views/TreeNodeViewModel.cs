@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using Plugin.Platform.Point.ViewModels;
-using BRAVANIA.UI.Foundation.Mvvm;
+using SDM.UI.Foundation.Mvvm;
 
 namespace Plugin.Platform.Point.Views;
 
