@@ -76,6 +76,9 @@ namespace Plugin.Platform.Point
             services.AddSingleton<IResourceResolver>(ctx => new PointResourceResolver(
                 ctx.GetRequiredService<IPointCatalog>(),
                 ctx.GetService<IDevicePartTree>()));
+            services.AddSingleton<IResourceProvider>(ctx => new PointResourceProvider(
+                ctx.GetRequiredService<IPointCatalog>(),
+                ctx.GetService<IDevicePartTree>()));
 
             // Singleton, so the transient settings view model and the settings view receive the
             // same selection store.

@@ -86,6 +86,19 @@ public sealed class DefaultSetupService : ISetupService
             var setup = _document.Setups.FirstOrDefault(item =>
                 Same(item.EquipmentId, id)
                 && Same(item.Name, setupName));
+            if (setup is not null && _document.Versions.Any(item => item.SetupId == setup.SetupId))
+            {
+                return;
+            }
+
+            var points = _points.SnapshotCurrentWorkPoints();
+            // When there are no Work points, no setup is created and nothing is saved.
+            if (points.Count == 0)
+            {
+                _logger.Warn($"未创建 {setupName}：当前机型没有可快照的 Work 点位。");
+                return;
+            }
+
             if (setup is null)
             {
                 setup = new Setup
@@ -97,19 +110,6 @@ public sealed class DefaultSetupService : ISetupService
                     IsActive = true
                 };
                 _document.Setups.Add(setup);
-            }
-            else if (_document.Versions.Any(item => item.SetupId == setup.SetupId))
-            {
-                return;
-            }
-
-            var points = _points.SnapshotCurrentWorkPoints();
-            // When there are no Work points, nothing is saved. If the setup was just created
-            // above, it stays only in memory until some later save writes the document.
-            if (points.Count == 0)
-            {
-                _logger.Warn($"未创建 {setupName}：当前机型没有可快照的 Work 点位。");
-                return;
             }
 
             var version = new SetupVersion

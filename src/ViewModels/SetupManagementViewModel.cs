@@ -333,7 +333,7 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
             ModuleInfo module = moduleEntry.Value;
             StationIdentity station = ResolveStation(moduleId, module);
             foreach (PointItem point in module.PointList.Values
-                .Where(item => item.Category == PointCategory.Common && item.Id != Guid.Empty)
+                .Where(item => item.Category == PointCategory.Work && item.Id != Guid.Empty)
                 .OrderBy(item => item.Order)
                 .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase))
             {
