@@ -364,6 +364,7 @@ public class PointCfgViewModel : ObservableObject
                 vm.Inputs.Add(new IoItemViewModel
                 {
                     Index = -1,
+                    Code = input.Code,
                     CardId = input.CardId,
                     Point = input.Point,
                     Name = input.Name,
@@ -376,6 +377,7 @@ public class PointCfgViewModel : ObservableObject
                 vm.Outputs.Add(new IoItemViewModel
                 {
                     Index = -1,
+                    Code = output.Code,
                     CardId = output.CardId,
                     Point = output.Point,
                     Name = output.Name,

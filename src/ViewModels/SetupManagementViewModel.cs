@@ -173,7 +173,10 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
     {
         // Keeps the built rows when a list refresh replays the same setup, so edits and the
         // selected point survive; an empty axis list means nothing is built yet and a full load is
-        // required.
+        // required. The null selection raised while the list is rebuilt is ignored; RefreshAsync
+        // clears the details itself when no row is left.
+        if (next is null && _rebuildingList)
+            return true;
         if (next is null || _selectedSetup?.SetupId != next.SetupId || _axisRows.Count == 0)
             return false;
         _selectedSetup = next;
@@ -219,6 +222,7 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
                 {
                     _rebuildingList = false;
                 }
+                await SelectSetupAsync(null);
                 return Fail("当前设备未就绪，无法加载预设。");
             }
             Guid? selectedId = selectSetupId ?? _selectedSetup?.SetupId;
@@ -245,6 +249,8 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
             {
                 _rebuildingList = false;
             }
+            if (SelectedSetupRow is null)
+                await SelectSetupAsync(null);
             StatusText = $"共 {Setups.Count} 个预设";
             return null;
         }

@@ -77,6 +77,13 @@ public partial class PointStructureSettingsView : ThemedUserControl
         // The view model is the DataContext so the axis source combo can bind to
         // SelectedModule.Axes and the grid to SelectedPoint.AxisExecutions.
         DataContext = _vm;
+        // The top bar's 保存 runs the view model's SaveCommand; its result reaches the status line
+        // through StatusText.
+        _vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(PointCfgViewModel.StatusText))
+                UpdateStatus(_vm.StatusText);
+        };
         treeView.ItemsSource = _treeRoots;
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;

@@ -120,6 +120,15 @@ public partial class SetupManagementView : ThemedUserControl
 
     private Task SaveAsync() => RunAsync(_vm.SaveAsync());
 
+    private async void AddAttributeButton_Click(object sender, RoutedEventArgs e)
+    {
+        var key = _input?.ShowInput("输入变量名", "添加变量");
+        if (string.IsNullOrWhiteSpace(key)) return;
+        if (_vm.AddAttribute(key) is { } error) await ShowErrorAsync(error);
+    }
+
+    private void RemoveAttributeButton_Click(object sender, RoutedEventArgs e) => _vm.RemoveAttribute();
+
     private async void SetupSelector_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         var next = (SetupSelector.SelectedItem as SetupListRow)?.Setup;

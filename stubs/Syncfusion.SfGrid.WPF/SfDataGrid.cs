@@ -1,9 +1,8 @@
-// Stand-in for Syncfusion's WPF data grid: a plain grid control with the properties, events and
-// helpers that Plugin.Platform.Point uses. WPF compiles here but does not run.
-using System.Collections;
-using System.Collections.ObjectModel;
-using System.Windows;
+// Stand-in for Syncfusion's WPF data grid: WPF's own DataGrid with the properties, events and
+// helpers that Plugin.Platform.Point uses (text columns by mapping name, selection, editing, the
+// committed-edit event, scrolling to a row). WPF compiles here but does not run.
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 using Syncfusion.UI.Xaml.ScrollAxis;
 
@@ -16,22 +15,26 @@ namespace Syncfusion.UI.Xaml.ScrollAxis
 
 namespace Syncfusion.UI.Xaml.Grid
 {
-    public enum GridSelectionMode
+    /// <summary>A text column bound to the row property named by MappingName.</summary>
+    public class GridTextColumn : DataGridTextColumn
     {
-        None,
-        Single,
-        Multiple
-    }
+        public string MappingName
+        {
+            get => (Binding as Binding)?.Path.Path ?? string.Empty;
+            set => Binding = new Binding(value);
+        }
 
-    public class GridColumn : DependencyObject
-    {
-        public string MappingName { get; set; } = string.Empty;
-        public string HeaderText { get; set; } = string.Empty;
-        public bool AllowEditing { get; set; } = true;
-    }
+        public string HeaderText
+        {
+            get => Header as string ?? string.Empty;
+            set => Header = value;
+        }
 
-    public class GridTextColumn : GridColumn
-    {
+        public bool AllowEditing
+        {
+            get => !IsReadOnly;
+            set => IsReadOnly = !value;
+        }
     }
 
     public sealed class GridSelectionChangedEventArgs : EventArgs
@@ -46,42 +49,37 @@ namespace Syncfusion.UI.Xaml.Grid
 
     public delegate void CurrentCellEndEditEventHandler(object sender, CurrentCellEndEditEventArgs e);
 
-    public class SfDataGrid : Control
+    public class SfDataGrid : DataGrid
     {
-        public static readonly DependencyProperty ItemsSourceProperty =
-            DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable), typeof(SfDataGrid));
-
-        public static readonly DependencyProperty SelectedItemProperty =
-            DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(SfDataGrid),
-                new FrameworkPropertyMetadata(null, (grid, _) => ((SfDataGrid)grid).SelectionChanged?.Invoke(grid, new GridSelectionChangedEventArgs())));
-
-        public IEnumerable? ItemsSource
+        public bool AllowEditing
         {
-            get => (IEnumerable?)GetValue(ItemsSourceProperty);
-            set => SetValue(ItemsSourceProperty, value);
+            get => !IsReadOnly;
+            set => IsReadOnly = !value;
         }
 
-        public object? SelectedItem
-        {
-            get => GetValue(SelectedItemProperty);
-            set => SetValue(SelectedItemProperty, value);
-        }
+        public new event GridSelectionChangedEventHandler? SelectionChanged;
 
-        public ObservableCollection<GridColumn> Columns { get; } = new();
-        public bool AutoGenerateColumns { get; set; } = true;
-        public bool AllowEditing { get; set; }
-        public GridSelectionMode SelectionMode { get; set; } = GridSelectionMode.Single;
-
-        public event GridSelectionChangedEventHandler? SelectionChanged;
-
+        /// <summary>Raised when a cell edit is committed, before the value reaches the row.</summary>
         public event CurrentCellEndEditEventHandler? CurrentCellEndEdit;
 
-        /// <summary>Raised by the cell editor when an edit is committed.</summary>
-        protected void OnCurrentCellEndEdit() => CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs());
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            SelectionChanged?.Invoke(this, new GridSelectionChangedEventArgs());
+        }
 
-        /// <summary>Brings the row into view; this stand-in draws no rows.</summary>
+        protected override void OnCellEditEnding(DataGridCellEditEndingEventArgs e)
+        {
+            base.OnCellEditEnding(e);
+            if (!e.Cancel && e.EditAction == DataGridEditAction.Commit)
+                CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs());
+        }
+
+        /// <summary>Brings the row at index (1 is the first item, below the header) into view.</summary>
         public void ScrollInView(RowColumnIndex index)
         {
+            if (index.RowIndex >= 1 && index.RowIndex <= Items.Count)
+                ScrollIntoView(Items[index.RowIndex - 1]);
         }
     }
 
@@ -90,13 +88,8 @@ namespace Syncfusion.UI.Xaml.Grid
         /// <summary>The row index of the item below the header row; -1 when the grid does not hold it.</summary>
         public static int ResolveToRowIndex(SfDataGrid grid, object item)
         {
-            var index = 0;
-            foreach (var candidate in grid.ItemsSource ?? Array.Empty<object>())
-            {
-                if (Equals(candidate, item)) return index + 1;
-                index++;
-            }
-            return -1;
+            var index = grid.Items.IndexOf(item);
+            return index < 0 ? -1 : index + 1;
         }
     }
 }
