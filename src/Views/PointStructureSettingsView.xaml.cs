@@ -78,11 +78,13 @@ public partial class PointStructureSettingsView : ThemedUserControl
         // SelectedModule.Axes and the grid to SelectedPoint.AxisExecutions.
         DataContext = _vm;
         // The top bar's 保存 runs the view model's SaveCommand; its result reaches the status line
-        // through StatusText.
+        // through StatusText, and a save that clears IsDirty rebuilds the tree with the saved names.
         _vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(PointCfgViewModel.StatusText))
                 UpdateStatus(_vm.StatusText);
+            else if (e.PropertyName == nameof(PointCfgViewModel.IsDirty) && !_vm.IsDirty)
+                RebuildTree();
         };
         treeView.ItemsSource = _treeRoots;
         Loaded += OnLoaded;

@@ -1,6 +1,6 @@
 // Stand-in for Syncfusion's WPF data grid: WPF's own DataGrid with the properties, events and
-// helpers that Plugin.Platform.Point uses (text columns by mapping name, selection, editing, the
-// committed-edit event, scrolling to a row). WPF compiles here but does not run.
+// helpers that Plugin.Platform.Point uses (text and template columns by mapping name, selection,
+// editing, the committed-edit event, scrolling to a row). WPF compiles here but does not run.
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Markup;
@@ -34,6 +34,22 @@ namespace Syncfusion.UI.Xaml.Grid
         {
             get => !IsReadOnly;
             set => IsReadOnly = !value;
+        }
+    }
+
+    /// <summary>A column whose cells show CellTemplate; MappingName names the row property it shows.</summary>
+    public class GridTemplateColumn : DataGridTemplateColumn
+    {
+        public string MappingName
+        {
+            get => SortMemberPath;
+            set => SortMemberPath = value;
+        }
+
+        public string HeaderText
+        {
+            get => Header as string ?? string.Empty;
+            set => Header = value;
         }
     }
 
