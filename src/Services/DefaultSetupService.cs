@@ -239,11 +239,11 @@ public sealed class DefaultSetupService : ISetupService
             var name = command.Name?.Trim() ?? string.Empty;
             if (equipmentId.Length == 0 || name.Length == 0)
             {
-                return Fail<Setup>("SETUP_NOT_FOUND", "EquipmentId 与 Setup 名称不能为空。");
+                return Fail<Setup>("SETUP_NAME_INVALID", "EquipmentId 与 Setup 名称不能为空。");
             }
 
             if (NameExists(equipmentId, name))
-                return Fail<Setup>("SETUP_NOT_FOUND", "同一设备已存在 Setup: " + name);
+                return Fail<Setup>("SETUP_NAME_DUPLICATE", "同一设备已存在 Setup: " + name);
             var setup = new Setup
             {
                 SetupId = Guid.NewGuid(),
@@ -276,7 +276,7 @@ public sealed class DefaultSetupService : ISetupService
             var name = command.Name?.Trim() ?? string.Empty;
             if (setup is null) return Fail<Setup>("SETUP_NOT_FOUND", "Setup 不存在。");
             if (name.Length == 0 || NameExists(setup.EquipmentId, name, setup.SetupId))
-                return Fail<Setup>("SETUP_NOT_FOUND", "Setup 名称为空或重名。");
+                return Fail<Setup>(name.Length == 0 ? "SETUP_NAME_INVALID" : "SETUP_NAME_DUPLICATE", "Setup 名称为空或重名。");
 
             // Setups are records, so a change is made as a copy and swapped in. ReplaceSetup moves
             // the setup to the end of the list, while listing sorts by name.
@@ -307,7 +307,7 @@ public sealed class DefaultSetupService : ISetupService
             // this name. Deactivating is never blocked.
             if (command.IsActive && NameExists(setup.EquipmentId, setup.Name, setup.SetupId))
             {
-                return Fail<Setup>("SETUP_NOT_FOUND", "存在同名活动 Setup: " + setup.Name);
+                return Fail<Setup>("SETUP_NAME_DUPLICATE", "存在同名活动 Setup: " + setup.Name);
             }
 
             var updated = setup with { IsActive = command.IsActive };
@@ -594,6 +594,9 @@ public sealed class DefaultSetupService : ISetupService
             // the in-memory change that could not be saved, so the next reader sees what is
             // stored. The exception is rethrown, so the caller skips its notify and audit steps.
             _document = _jsonStore.ReadOrDefault<SetupAuthorityDocument>(_path) ?? new();
+            // Filled in as Load does, for an older file whose collections are null.
+            _document.Setups ??= [];
+            _document.Versions ??= [];
             throw;
         }
     }

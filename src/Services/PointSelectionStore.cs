@@ -22,19 +22,20 @@ public sealed class PointSelectionStore
     {
         string? normalizedModuleId = Normalize(moduleId);
         string? normalizedPointName = Normalize(pointName);
+        // An empty Guid is stored as null, so it means "no point".
+        Guid? normalizedPointId = pointId is Guid id && id != Guid.Empty ? id : null;
         lock (_gate)
         {
             // Reselecting the same values, ignoring case for text, raises no event.
             if (string.Equals(ModuleId, normalizedModuleId, StringComparison.OrdinalIgnoreCase)
-                && PointId == pointId
+                && PointId == normalizedPointId
                 && string.Equals(PointName, normalizedPointName, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
 
             ModuleId = normalizedModuleId;
-            // An empty Guid is stored as null, so it means "no point".
-            PointId = pointId is Guid id && id != Guid.Empty ? id : null;
+            PointId = normalizedPointId;
             PointName = normalizedPointName;
         }
         // Raised outside the lock so handlers can call back in without deadlocking.

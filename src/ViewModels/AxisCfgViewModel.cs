@@ -17,10 +17,10 @@ public class AxisCfgViewModel : ObservableObject
     public int CardNo { get; set; }
     public int AxisNo { get; set; }
     public string AxisKey { get; set; } = string.Empty;
-    public string AxisName { get => _axisName; set { if (string.Equals(_axisName, value, StringComparison.Ordinal)) return; _axisName = value; OnPropertyChanged(nameof(AxisName)); } }
+    public string AxisName { get => _axisName; set { if (string.Equals(_axisName, value, StringComparison.Ordinal)) return; _axisName = value; OnPropertyChanged(nameof(AxisName)); OnPropertyChanged(nameof(DisplayName)); } }
     /// <summary>
     /// With a blank AxisName the label is built from card and axis numbers, for example card 0,
-    /// axis 3. AxisName changes do not notify DisplayName.
+    /// axis 3.
     /// </summary>
     public string DisplayName => string.IsNullOrWhiteSpace(AxisName) ? $"卡{CardNo}:轴{AxisNo}" : AxisName;
     public string AxisPath { get; set; } = string.Empty;

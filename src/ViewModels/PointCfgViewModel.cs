@@ -569,7 +569,7 @@ public class PointCfgViewModel : ObservableObject
 
             var executions = pointPair.Value.AxisExecutions;
             // Rows are sorted by order, then group, then coordinate index. The grid position that
-            // comes out of this sort later becomes the stored order for Sequential rows.
+            // comes out of this sort, plus one, later becomes the stored order for Sequential rows.
             foreach (var execution in executions.OrderBy(item => item.ExecutionOrder)
                                                    .ThenBy(item => item.ExecutionGroup)
                                                    .ThenBy(item => item.CoordinateIndex))
@@ -1124,8 +1124,9 @@ public class PointCfgViewModel : ObservableObject
     private static void ApplyPointPropertyEdits(PointItemViewModel source, PointItem target)
     {
         // ExecutionOrder is rebuilt from list position, not kept from the edit: Parallel rows get
-        // 0 and Sequential rows get their index, and ExecutionGroup is always reset to 0. For
-        // example, rows [Parallel, Sequential, Sequential] are written with orders 0, 1, 2.
+        // 0 and Sequential rows their index plus one, since order 0 reads back as Parallel, and
+        // ExecutionGroup is always reset to 0. For example, rows [Sequential, Parallel, Sequential]
+        // are written with orders 1, 0, 3.
         // PointAxisExecutionsEqual expects exactly this shape, so the two methods must change
         // together.
         target.AxisExecutions = source.AxisExecutions
@@ -1138,7 +1139,7 @@ public class PointCfgViewModel : ObservableObject
                 Speed = item.Speed,
                 Acceleration = item.Acceleration,
                 Deceleration = item.Deceleration,
-                ExecutionOrder = item.ExecutionMode == PointCoordinateExecutionMode.Parallel ? 0 : index,
+                ExecutionOrder = item.ExecutionMode == PointCoordinateExecutionMode.Parallel ? 0 : index + 1,
                 ExecutionGroup = 0
             })
             .ToList();
@@ -1161,7 +1162,7 @@ public class PointCfgViewModel : ObservableObject
             // This mirrors the order rule in ApplyPointPropertyEdits. Stored data whose order or
             // group came from elsewhere compares unequal even when every edited value matches, so
             // the next save rewrites it in normalized form.
-            var expectedOrder = left.ExecutionMode == PointCoordinateExecutionMode.Parallel ? 0 : i;
+            var expectedOrder = left.ExecutionMode == PointCoordinateExecutionMode.Parallel ? 0 : i + 1;
             if (left.CoordinateIndex != right.CoordinateIndex
                 || !string.Equals(left.AxisKey, right.AxisKey, StringComparison.Ordinal)
                 || left.ExecuteEnabled != right.Enabled

@@ -455,8 +455,9 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
                 keys.Add(key);
         }
         // Keys are gathered from every version of every listed setup, so each setup shows the same
-        // attribute rows; a key missing here shows as an empty value.
-        foreach (SetupListRow item in Setups)
+        // attribute rows; a key missing here shows as an empty value. The list is copied first,
+        // since a refresh (a search, say) may rebuild it while the versions are awaited.
+        foreach (SetupListRow item in Setups.ToArray())
         {
             var versions = await _setups.GetSetupVersionsAsync(item.Setup.SetupId);
             foreach (SetupVersion version in versions)
@@ -517,6 +518,11 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
                         .ToArray());
             if (snapshot.Count == 0)
                 return Fail("没有可保存的工作点位。");
+            // The attributes are gathered before anything is saved, so two keys that match after
+            // trimming fail the save before any point revision is taught.
+            Dictionary<string, string> attributes = AttributeRows
+                .Where(item => !string.IsNullOrWhiteSpace(item.Key) && !string.IsNullOrWhiteSpace(item.Value))
+                .ToDictionary(item => item.Key.Trim(), item => item.Value.Trim(), StringComparer.Ordinal);
             // 1) 先把坐标保存为点位参数的新修订。
             var teach = _points.TeachBatch(new TeachPointsCommand(snapshot, "SetupManagement", Actor));
             if (!teach.IsSuccess)
@@ -524,9 +530,6 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
             if (teach.Value is null)
                 return Fail("点位修订保存成功，但没有返回可发布的修订。");
             // 2) 再发布预设版本；PublishSetupVersionCommand 仅引用命名点位修订。
-            Dictionary<string, string> attributes = AttributeRows
-                .Where(item => !string.IsNullOrWhiteSpace(item.Key) && !string.IsNullOrWhiteSpace(item.Value))
-                .ToDictionary(item => item.Key.Trim(), item => item.Value.Trim(), StringComparer.Ordinal);
             var result2 = await _setups.PublishSetupVersionAsync(new PublishSetupVersionCommand(
                 _selectedSetup.SetupId,
                 attributes,
@@ -534,12 +537,13 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
                 Actor),
                 teach.Value);
             // The selected point is remembered only on success, so the reload after the refresh
-            // can select it again.
+            // can select it again. The edits count as saved only once the version is published; a
+            // failed publish keeps them dirty, so switching setups still asks first.
             if (result2.IsSuccess)
+            {
                 _pointIdToRestoreAfterRefresh = SelectedPoint?.Axes.FirstOrDefault()?.PointId;
-            // Cleared even when publishing fails, after the point revisions have already been
-            // saved.
-            _dirty = false;
+                _dirty = false;
+            }
             result = await CompleteAsync(result2, _selectedSetup.SetupId);
         }
         catch (Exception ex)

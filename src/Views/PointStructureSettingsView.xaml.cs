@@ -25,9 +25,11 @@ public partial class PointStructureSettingsView : ThemedUserControl
     private readonly PointCfgViewModel    _vm;
     private readonly IDialogService?       _dialogService;
     private readonly IInputDialogService?  _inputDialogService;
-    private readonly IDisposable?          _languageSubscription;
+    private readonly IEventAggregator?     _eventAggregator;
+    private readonly IUnsavedChangesTracker? _unsavedChangesTracker;
+    private IDisposable?                   _languageSubscription;
     private readonly PointSelectionStore?  _selectionStore;
-    private readonly IDisposable?          _unsavedChangesRegistration;
+    private IDisposable?                   _unsavedChangesRegistration;
     private readonly ObservableCollection<TreeNodeViewModel> _treeRoots = new();
     private bool _isLoadingModule;
 
@@ -74,6 +76,8 @@ public partial class PointStructureSettingsView : ThemedUserControl
         _dialogService = dialogService;
         _inputDialogService = inputDialogService;
         _selectionStore = selectionStore;
+        _eventAggregator = eventAggregator;
+        _unsavedChangesTracker = unsavedChangesTracker;
         // The view model is the DataContext so the axis source combo can bind to
         // SelectedModule.Axes and the grid to SelectedPoint.AxisExecutions.
         DataContext = _vm;
@@ -92,18 +96,6 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
         if (_selectionStore is not null)
             _selectionStore.SelectionChanged += OnPointSelectionChanged;
-
-        // The tracker reads dirtiness and the scope name through callbacks, so it always sees the
-        // current state and the current language.
-        _unsavedChangesRegistration = unsavedChangesTracker?.Register(
-            () => _vm.IsDirty,
-            () => T("Point.UnsavedScopeName", "点位结构定义"));
-
-        // The language event may be published off the UI thread; OnLanguageChanged marshals to the
-        // dispatcher before touching controls.
-        _languageSubscription = eventAggregator?
-            .GetEvent<PubSubEvent<Language>>()
-            .Subscribe(language => OnLanguageChanged(null, language));
     }
 
     // ── 初始化 ────────────────────────────────────────────────────────────────
@@ -118,16 +110,43 @@ public partial class PointStructureSettingsView : ThemedUserControl
     private static string TF(string key, string fallback, params object[] args) =>
         string.Format(CultureInfo.CurrentCulture, T(key, fallback), args);
 
-    private void OnLoaded(object sender, RoutedEventArgs e) => LoadStructure();
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        // Each load, the first one and one after an unload (a tab switch in the host, say), takes
+        // up what OnUnloaded releases. The selection handler is removed first, so the subscription
+        // made in the constructor is not doubled.
+        if (_selectionStore is not null)
+        {
+            _selectionStore.SelectionChanged -= OnPointSelectionChanged;
+            _selectionStore.SelectionChanged += OnPointSelectionChanged;
+        }
+
+        // The tracker reads dirtiness and the scope name through callbacks, so it always sees the
+        // current state and the current language.
+        _unsavedChangesRegistration ??= _unsavedChangesTracker?.Register(
+            () => _vm.IsDirty,
+            () => T("Point.UnsavedScopeName", "点位结构定义"));
+
+        // The language event may be published off the UI thread; OnLanguageChanged marshals to the
+        // dispatcher before touching controls.
+        _languageSubscription ??= _eventAggregator?
+            .GetEvent<PubSubEvent<Language>>()
+            .Subscribe(language => OnLanguageChanged(null, language));
+        LoadStructure();
+    }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         if (_selectionStore is not null)
             _selectionStore.SelectionChanged -= OnPointSelectionChanged;
 
-        // Dropping the registration on unload stops the tracker from asking this view about
-        // unsaved changes once it is gone.
+        // Dropping the registration and the language subscription on unload stops the tracker
+        // from asking this view about unsaved changes, and language changes from rebuilding its
+        // tree, once it is gone; the next load takes both up again.
         _unsavedChangesRegistration?.Dispose();
+        _unsavedChangesRegistration = null;
+        _languageSubscription?.Dispose();
+        _languageSubscription = null;
     }
 
     private void OnLanguageChanged(object? sender, Language language)

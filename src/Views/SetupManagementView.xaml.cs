@@ -57,8 +57,10 @@ public partial class SetupManagementView : ThemedUserControl
     {
         await RefreshAndReportAsync();
         // The timer starts only after the first refresh, so periodic status reads never overlap
-        // the initial load.
-        _axisRefreshTimer.Start();
+        // the initial load, and only while the view is still loaded, since an unload during that
+        // refresh has already stopped it.
+        if (IsLoaded)
+            _axisRefreshTimer.Start();
     }
 
     private async void OnUnloaded(object sender, RoutedEventArgs e)

@@ -64,7 +64,7 @@ public class SetupServiceTests
 
         Assert.True((await setups.SetSetupStatusAsync(new SetSetupStatusCommand(first.SetupId, false, "tester"))).IsSuccess);
         var second = await CreateAsync(setups, "Alpha");
-        Assert.Equal("SETUP_NOT_FOUND", (await setups.SetSetupStatusAsync(new SetSetupStatusCommand(first.SetupId, true, "tester"))).ErrorCode);
+        Assert.Equal("SETUP_NAME_DUPLICATE", (await setups.SetSetupStatusAsync(new SetSetupStatusCommand(first.SetupId, true, "tester"))).ErrorCode);
         Assert.Equal("Alpha 2", (await setups.RenameSetupAsync(new RenameSetupCommand(second.SetupId, " Alpha 2 ", "tester"))).Value!.Name);
 
         Assert.Equal(["Alpha 2", "Beta"], (await setups.ListSetupsAsync(new SetupQuery("eq-t", null, true))).Select(item => item.Name));
