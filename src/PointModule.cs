@@ -70,7 +70,7 @@ namespace Plugin.Platform.Point
 
             // SDM runtime participant
             services.AddSingleton<PointRuntimeParticipant>();
-            services.AddSingletonAlias<SDM.Plugin.SDK.ISdmRuntimeParticipant, PointRuntimeParticipant>();
+            services.AddSingletonAlias<ISdmRuntimeParticipant, PointRuntimeParticipant>();
 
             // The device part tree is resolved with GetService and may be null.
             services.AddSingleton<IResourceResolver>(ctx => new PointResourceResolver(

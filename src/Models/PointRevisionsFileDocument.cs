@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SDM.Motion.Models;
 
 namespace Plugin.Platform.Point.Models;
 
@@ -37,7 +38,7 @@ public sealed class StoredPointRevision
     /// Stored as text instead of the execution mode enum; defaults to "Linkage".
     /// </summary>
     public string MotionMode { get; set; } = "Linkage";
-    public SDM.Motion.Models.PointValueSource Source { get; set; } = SDM.Motion.Models.PointValueSource.Taught;
+    public PointValueSource Source { get; set; } = PointValueSource.Taught;
     public DateTimeOffset TaughtAt { get; set; }
     public string TaughtBy { get; set; } = "local";
     public string Reason { get; set; } = string.Empty;

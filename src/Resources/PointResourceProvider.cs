@@ -57,11 +57,11 @@ public sealed class PointResourceProvider : IResourceProvider
         var key = point.ModuleId;
         // Without a device tree, or when no module matches, the raw ModuleId is kept, so a point
         // in module "A1" named "Home" shows as "A1.Home".
-        if (System.Guid.TryParse(point.ModuleId, out var moduleId) && _deviceTree is not null)
+        if (Guid.TryParse(point.ModuleId, out var moduleId) && _deviceTree is not null)
         {
             key = _deviceTree.Current.Stations
                 .SelectMany(station => station.Modules)
-                .FirstOrDefault(module => System.Guid.TryParse(module.Id, out var g) && g == moduleId)?.Path
+                .FirstOrDefault(module => Guid.TryParse(module.Id, out var g) && g == moduleId)?.Path
                 ?? key;
         }
 

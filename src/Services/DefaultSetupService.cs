@@ -567,9 +567,9 @@ public sealed class DefaultSetupService : ISetupService
                 DisplayName = displayName,
                 Type = ToVarType(value),
                 DefaultValue = null,
-                Source = SDM.Variable.Models.VarSource.Internal,
-                Access = SDM.Variable.Models.VarAccess.ReadOnly,
-                Kind = SDM.Variable.Models.VariableKind.System,
+                Source = VarSource.Internal,
+                Access = VarAccess.ReadOnly,
+                Kind = VariableKind.System,
                 Owner = Owner
             });
         }

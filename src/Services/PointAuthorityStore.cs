@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.IO;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using SDM.Core.Abstractions;
 using SDM.Core.Models;
 using SDM.Machine.Configuration;
@@ -184,14 +186,14 @@ internal sealed class PointAuthorityStore
             bucket.Points[item.PointId.ToString("D")] = item;
         }
         var edit = _edit ?? throw new InvalidOperationException("请先加载设备文档。");
-        var before = System.Text.Json.JsonSerializer.SerializeToElement(
+        var before = JsonSerializer.SerializeToElement(
             edit.Definition.GetSection<PointDefsFileDocument>("PointDefinitions"));
-        var after = System.Text.Json.JsonSerializer.SerializeToElement(document);
+        var after = JsonSerializer.SerializeToElement(document);
         // Compares the JSON structure before and after. The machine document is saved only when
         // the point section really changed, which avoids a new baseline for a no-op save.
-        if (!System.Text.Json.Nodes.JsonNode.DeepEquals(
-                System.Text.Json.Nodes.JsonNode.Parse(before.GetRawText()),
-                System.Text.Json.Nodes.JsonNode.Parse(after.GetRawText())))
+        if (!JsonNode.DeepEquals(
+                JsonNode.Parse(before.GetRawText()),
+                JsonNode.Parse(after.GetRawText())))
         {
             edit.Definition.SetSection("PointDefinitions", document);
             // Keeps the baseline returned by the document save, so the next save on this edit

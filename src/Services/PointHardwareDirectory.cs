@@ -24,12 +24,12 @@ public sealed class PointHardwareDirectory
         _endpoints = endpoints;
     }
 
-    public bool TryGetSnapshot(System.Guid moduleId, out ModuleHardwareSnapshot snapshot)
+    public bool TryGetSnapshot(Guid moduleId, out ModuleHardwareSnapshot snapshot)
     {
         snapshot = new ModuleHardwareSnapshot();
         // Every failure path returns an empty snapshot rather than null, so callers may read the
         // out value without a null check.
-        if (moduleId == System.Guid.Empty) return false;
+        if (moduleId == Guid.Empty) return false;
         var equipment = _definition.Capture().Equipment;
         var module = equipment?.Stations.SelectMany(station => station.Modules).FirstOrDefault(item => item.Id == moduleId);
         if (module is null) return false;
@@ -60,7 +60,7 @@ public sealed class PointHardwareDirectory
                     AxisName = axis.Name
                 });
             }
-            catch (System.Collections.Generic.KeyNotFoundException ex)
+            catch (KeyNotFoundException ex)
             {
                 warnings.Add($"轴资源 '{item.Key}' 未解析：{ex.Message}");
             }
@@ -90,21 +90,21 @@ public sealed class PointHardwareDirectory
     /// </summary>
     private IReadOnlyList<IoItem> ResolveIoItems(
         IEnumerable<HardwareResourceRef> resources,
-        System.Func<IHardwareHandleTable, string, IHardwareHandle> resolve,
+        Func<IHardwareHandleTable, string, IHardwareHandle> resolve,
         ICollection<string> warnings)
     {
         var result = new List<IoItem>();
-        foreach (var item in resources.OrderBy(item => item.Key, System.StringComparer.OrdinalIgnoreCase))
+        foreach (var item in resources.OrderBy(item => item.Key, StringComparer.OrdinalIgnoreCase))
         {
             try
             {
                 result.Add(ToIoItem(resolve(_hardware, item.Key)));
             }
-            catch (System.Collections.Generic.KeyNotFoundException ex)
+            catch (KeyNotFoundException ex)
             {
                 warnings.Add($"硬件资源 '{item.Key}' 未解析：{ex.Message}");
             }
-            catch (System.InvalidOperationException ex)
+            catch (InvalidOperationException ex)
             {
                 warnings.Add($"硬件资源 '{item.Key}' 无法使用：{ex.Message}");
             }
@@ -126,11 +126,11 @@ public sealed class PointHardwareDirectory
 /// </summary>
 public sealed class ModuleHardwareSnapshot
 {
-    public IReadOnlyList<AxisCfg> Axes { get; init; } = System.Array.Empty<AxisCfg>();
+    public IReadOnlyList<AxisCfg> Axes { get; init; } = Array.Empty<AxisCfg>();
 
-    public IReadOnlyList<IoItem> Inputs { get; init; } = System.Array.Empty<IoItem>();
+    public IReadOnlyList<IoItem> Inputs { get; init; } = Array.Empty<IoItem>();
 
-    public IReadOnlyList<IoItem> Outputs { get; init; } = System.Array.Empty<IoItem>();
+    public IReadOnlyList<IoItem> Outputs { get; init; } = Array.Empty<IoItem>();
 
-    public IReadOnlyList<string> Warnings { get; init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
 }

@@ -27,7 +27,7 @@ public class PointCfgViewModel : ObservableObject
 {
     private const int MaxAxisPerModule = 6;
 
-    private readonly SDM.Core.Abstractions.ILogService _logger;
+    private readonly ILogService _logger;
     private readonly DefaultPointService _pointService;
     private readonly IDevicePartTree? _deviceTree;
     private readonly IEventAggregator? _eventBus;
@@ -53,7 +53,7 @@ public class PointCfgViewModel : ObservableObject
     public string StatusText { get; private set; } = T("Point.StatusReady", "就绪");
 
     public PointCfgViewModel(
-        SDM.Core.Abstractions.ILogService logger,
+        ILogService logger,
         DefaultPointService pointService,
         IDevicePartTree? deviceTree = null,
         IEventAggregator? eventBus = null,

@@ -212,7 +212,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
     // ── 顶部按钮 ──────────────────────────────────────────────────────────────
 
-    private async System.Threading.Tasks.Task RefreshAsync()
+    private async Task RefreshAsync()
     {
         // With no dialog service ConfirmAsync returns false, so a dirty refresh is cancelled
         // rather than silently discarding edits.
@@ -258,7 +258,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
         UpdateStatus(_vm.StatusText);
     }
 
-    private async System.Threading.Tasks.Task AddPointAsync()
+    private async Task AddPointAsync()
     {
         if (_vm.SelectedModule is null)
         {
@@ -283,7 +283,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
         UpdateStatus(_vm.StatusText);
     }
 
-    private async System.Threading.Tasks.Task CopyPointAsync()
+    private async Task CopyPointAsync()
     {
         if (_vm.SelectedPoint is not { } point)
         {
@@ -308,7 +308,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
         UpdateStatus(_vm.StatusText);
     }
 
-    private async System.Threading.Tasks.Task DeletePointAsync()
+    private async Task DeletePointAsync()
     {
         if (_vm.SelectedPoint is not { } point)
         {
@@ -347,7 +347,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
     // ── 下部坐标绑定 ──────────────────────────────────────────────────────────
 
-    private async System.Threading.Tasks.Task AddAxisToPointAsync()
+    private async Task AddAxisToPointAsync()
     {
         if (cmbAxisSource.SelectedItem is not AxisCfgViewModel axis)
         {
@@ -367,7 +367,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
         UpdateStatus(_vm.StatusText);
     }
 
-    private async System.Threading.Tasks.Task RemoveAxisFromPointAsync()
+    private async Task RemoveAxisFromPointAsync()
     {
         if (dgPointAxisExecutions.SelectedItem is not PointAxisExecutionViewModel execution)
         {
@@ -837,7 +837,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
         }
     }
 
-    private async System.Threading.Tasks.Task<bool> ConfirmAsync(string message, string title)
+    private async Task<bool> ConfirmAsync(string message, string title)
     {
         // Without a dialog service every confirmation counts as declined.
         if (_dialogService is null)
@@ -850,6 +850,6 @@ public partial class PointStructureSettingsView : ThemedUserControl
     /// <summary>
     /// Without a dialog service messages are skipped and a completed task is returned.
     /// </summary>
-    private System.Threading.Tasks.Task ShowMessageAsync(string message, string title) =>
-        _dialogService?.ShowMessageAsync(message, title) ?? System.Threading.Tasks.Task.CompletedTask;
+    private Task ShowMessageAsync(string message, string title) =>
+        _dialogService?.ShowMessageAsync(message, title) ?? Task.CompletedTask;
 }

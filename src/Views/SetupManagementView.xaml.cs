@@ -90,10 +90,10 @@ public partial class SetupManagementView : ThemedUserControl
         await _vm.RefreshSelectedPointAxisStatusAsync();
     }
 
-    public System.Windows.Input.ICommand CreateCommand { get; }
-    public System.Windows.Input.ICommand RenameCommand { get; }
-    public System.Windows.Input.ICommand DeleteCommand { get; }
-    public System.Windows.Input.ICommand SaveCommand { get; }
+    public ICommand CreateCommand { get; }
+    public ICommand RenameCommand { get; }
+    public ICommand DeleteCommand { get; }
+    public ICommand SaveCommand { get; }
 
     private async Task CreateAsync()
     {
