@@ -365,9 +365,6 @@ internal sealed class PointAuthorityStore
                 // ActiveDefs.
                 var stored = ActiveDefs[pointId];
                 _current.TryGetValue(pointId, out var previousRevisionId);
-                // previous is not used in the new revision; only previousRevisionId feeds
-                // BaseRevisionId.
-                _revisions.TryGetValue(previousRevisionId, out var previous);
 
                 pending.Add(new StoredPointRevision
                 {

@@ -409,7 +409,6 @@ public class PointCfgViewModel : ObservableObject
                 _logger.Warn($"[PointConfig] {warning}");
             }
         }
-        OnPropertyChanged(nameof(StatusText));
         _logger.Info($"[PointConfig] 加载完成: {Modules.Count} 个模组");
     }
 
@@ -685,7 +684,6 @@ public class PointCfgViewModel : ObservableObject
         if (moduleData.ContainsPointName(pointName))
         {
             SetStatus(TF("Point.StatusPointExistsFormat", "点位 '{0}' 已存在", pointName));
-            OnPropertyChanged(nameof(StatusText));
             return;
         }
 
@@ -704,7 +702,6 @@ public class PointCfgViewModel : ObservableObject
         RefreshPoints();
         SelectedModule.PointCount = moduleData.PointList.Count;
         SetStatus(TF("Point.StatusPointAddedFormat", "已添加点位: {0}", pointName));
-        OnPropertyChanged(nameof(StatusText));
         _logger.Info($"[PointConfig] 添加点位: {SelectedModule.Id}.{pointName} ({category})");
     }
 
@@ -727,7 +724,7 @@ public class PointCfgViewModel : ObservableObject
         // changed is true even for a case-only rename, so that rename is marked dirty and the list
         // is refreshed.
         var changed = !string.Equals(pointName, normalizedNewPointName, StringComparison.Ordinal);
-        if (!string.Equals(pointName, normalizedNewPointName, StringComparison.Ordinal))
+        if (changed)
         {
             // A rename that changes only letter case updates point.Name in place. RenamePoint is
             // bypassed here, on the assumption that it would reject the case-insensitive name as a
@@ -741,7 +738,6 @@ public class PointCfgViewModel : ObservableObject
                 if (moduleData.ContainsPointName(normalizedNewPointName))
                 {
                     SetStatus(TF("Point.StatusPointExistsFormat", "点位 '{0}' 已存在", normalizedNewPointName));
-                    OnPropertyChanged(nameof(StatusText));
                 }
 
                 return false;
@@ -764,7 +760,6 @@ public class PointCfgViewModel : ObservableObject
         RefreshPoints();
         SelectedModule.PointCount = moduleData.PointList.Count;
         SetStatus(TF("Point.StatusPointUpdatedFormat", "已更新点位: {0}", normalizedNewPointName));
-        OnPropertyChanged(nameof(StatusText));
         _logger.Info($"[PointConfig] 更新点位: {SelectedModule.Id}.{pointName} -> {normalizedNewPointName}");
         return true;
     }
@@ -783,7 +778,6 @@ public class PointCfgViewModel : ObservableObject
 
         _clipboardPoint = ClonePoint(point);
         SetStatus(TF("Point.StatusPointCopiedFormat", "已复制点位: {0}", pointName));
-        OnPropertyChanged(nameof(StatusText));
         return true;
     }
     
@@ -811,7 +805,6 @@ public class PointCfgViewModel : ObservableObject
         RefreshPoints();
         SelectedModule.PointCount = moduleData.PointList.Count;
         SetStatus(TF("Point.StatusPointPastedFormat", "已粘贴点位: {0}", newName));
-        OnPropertyChanged(nameof(StatusText));
         _logger.Info($"[PointConfig] 粘贴点位: {SelectedModule.Id}.{newName}");
         return newName;
     }
@@ -851,19 +844,17 @@ public class PointCfgViewModel : ObservableObject
         var sourcePoint = orderedPoints[sourceIndex].Value;
         var targetPoint = orderedPoints[targetIndex].Value;
         // The two points exchange their Order values, so the displayed sequence swaps while every
-        // other point keeps its Order. The names sourceOrder and targetOrder hold the values being
-        // assigned, not the values being read.
-        var sourceOrder = targetPoint.Order;
-        var targetOrder = orderedPoints[sourceIndex].Value.Order;
-        sourcePoint.Order = sourceOrder;
-        targetPoint.Order = targetOrder;
+        // other point keeps its Order.
+        var sourceOrder = sourcePoint.Order;
+        var targetOrder = targetPoint.Order;
+        sourcePoint.Order = targetOrder;
+        targetPoint.Order = sourceOrder;
 
         MarkDirty();
         RefreshPoints();
         SetStatus(offset < 0
             ? TF("Point.StatusPointMovedUpFormat", "已上移点位: {0}", pointName)
             : TF("Point.StatusPointMovedDownFormat", "已下移点位: {0}", pointName));
-        OnPropertyChanged(nameof(StatusText));
         return true;
     }
     
@@ -890,7 +881,6 @@ public class PointCfgViewModel : ObservableObject
             RefreshPoints();
             SelectedModule.PointCount = moduleData.PointList.Count;
             SetStatus(TF("Point.StatusPointDeletedFormat", "已删除点位: {0}", point.Name));
-            OnPropertyChanged(nameof(StatusText));
             _logger.Info($"[PointConfig] 删除点位: {SelectedModule.Id}.{point.Name} ({pointId:D})");
         }
     }
@@ -919,7 +909,6 @@ public class PointCfgViewModel : ObservableObject
                 pointVm.Category = category;
 
             SetStatus(TF("Point.StatusPointCategorySetFormat", "已设置 {0} 分类为 {1}", pointName, category));
-            OnPropertyChanged(nameof(StatusText));
         }
     }
 
@@ -959,7 +948,6 @@ public class PointCfgViewModel : ObservableObject
                 if (moduleData.ContainsPointName(normalizedName))
                 {
                     SetStatus(TF("Point.StatusPointExistsFormat", "点位 '{0}' 已存在", normalizedName));
-                    OnPropertyChanged(nameof(StatusText));
                 }
 
                 return false;
@@ -1003,7 +991,6 @@ public class PointCfgViewModel : ObservableObject
         pointViewModel.OriginalName = pointViewModel.Name;
         _selectionStore?.Select(SelectedModule.Id, pointViewModel.PointId, pointViewModel.Name);
         SetStatus(TF("Point.StatusPointUpdatedFormat", "已更新点位: {0}", pointViewModel.Name));
-        OnPropertyChanged(nameof(StatusText));
         return true;
     }
 
@@ -1029,7 +1016,6 @@ public class PointCfgViewModel : ObservableObject
         if (SelectedPoint.AxisExecutions.Any(item => item.AxisKey == axis.AxisKey))
         {
             SetStatus(TF("Point.StatusAxisExistsFormat", "轴 '{0}' 已存在", axis.DisplayName));
-            OnPropertyChanged(nameof(StatusText));
             return false;
         }
 
@@ -1114,7 +1100,6 @@ public class PointCfgViewModel : ObservableObject
         ApplyPointPropertyEdits(SelectedPoint, point);
         MarkDirty();
         SetStatus(TF("Point.StatusPointPropertiesUpdatedFormat", "已更新点位属性: {0}", SelectedPoint.Name));
-        OnPropertyChanged(nameof(StatusText));
         return true;
     }
 
@@ -1210,17 +1195,16 @@ public class PointCfgViewModel : ObservableObject
                 continue;
             }
 
-            var normalized = resolvedName;
-            if (!string.Equals(axis.AxisName, normalized, StringComparison.Ordinal))
+            if (!string.Equals(axis.AxisName, resolvedName, StringComparison.Ordinal))
             {
-                axis.AxisName = normalized;
+                axis.AxisName = resolvedName;
                 changed = true;
             }
 
             if (moduleData.AxisList.TryGetValue(axis.AxisKey, out var cardAxis)
-                && !string.Equals(cardAxis.AxisName, normalized, StringComparison.Ordinal))
+                && !string.Equals(cardAxis.AxisName, resolvedName, StringComparison.Ordinal))
             {
-                cardAxis.AxisName = normalized;
+                cardAxis.AxisName = resolvedName;
                 changed = true;
             }
         }

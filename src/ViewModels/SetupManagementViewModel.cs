@@ -645,11 +645,11 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
         Dispatcher? dispatcher = Application.Current?.Dispatcher;
         if (dispatcher is not null && !dispatcher.CheckAccess())
         {
-            dispatcher.BeginInvoke((System.Action)(() =>
+            dispatcher.BeginInvoke(() =>
             {
                 CanConfigure = next;
                 RaiseMotionControlState();
-            }));
+            });
         }
         else
         {

@@ -185,9 +185,6 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
     private void ModuleCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        // Both arguments are discarded on purpose; the handler reads the combo directly.
-        _ = sender;
-        _ = e;
         // Guards against re-entry while a module switch is in progress, since updating the
         // selected module and tree can raise this handler again.
         if (_isLoadingModule)
@@ -385,15 +382,11 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
     private void PointAxisGrid_SelectionChanged(object sender, GridSelectionChangedEventArgs e)
     {
-        _ = sender;
-        _ = e;
         SelectFirstAvailableAxisSource();
     }
 
     private void PointAxisGrid_CellEditEnding(object sender, CurrentCellEndEditEventArgs e)
     {
-        _ = sender;
-        _ = e;
         // Deferred so the save runs after the grid has committed the edited value to the row.
         Dispatcher.BeginInvoke(SaveSelectedPointProperties);
     }
@@ -430,7 +423,6 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
     private void TreeView_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
-        _ = sender; // unused
         var treeViewItem = FindVisualParent<TreeViewItem>(e.OriginalSource as DependencyObject);
         if (treeViewItem is null)
             return;
@@ -443,7 +435,6 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
     private void TreeView_ContextMenuOpening(object sender, ContextMenuEventArgs e)
     {
-        _ = sender; // unused
         var node = treeView.SelectedItem as TreeNodeViewModel;
         // The menu is created once and its items rebuilt on every opening, so they follow the
         // current node and language.
@@ -500,7 +491,6 @@ public partial class PointStructureSettingsView : ThemedUserControl
 
     private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
-        _ = sender; // unused
         if (e.NewValue is not TreeNodeViewModel node)
             return;
 
