@@ -530,7 +530,7 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
             if (teach.Value is null)
                 return Fail("点位修订保存成功，但没有返回可发布的修订。");
             // 2) 再发布预设版本；PublishSetupVersionCommand 仅引用命名点位修订。
-            var result2 = await _setups.PublishSetupVersionAsync(new PublishSetupVersionCommand(
+            var publish = await _setups.PublishSetupVersionAsync(new PublishSetupVersionCommand(
                 _selectedSetup.SetupId,
                 attributes,
                 string.Empty,
@@ -539,12 +539,12 @@ public class SetupManagementViewModel : ObservableObject, IRegionMemberLifetime
             // The selected point is remembered only on success, so the reload after the refresh
             // can select it again. The edits count as saved only once the version is published; a
             // failed publish keeps them dirty, so switching setups still asks first.
-            if (result2.IsSuccess)
+            if (publish.IsSuccess)
             {
                 _pointIdToRestoreAfterRefresh = SelectedPoint?.Axes.FirstOrDefault()?.PointId;
                 _dirty = false;
             }
-            result = await CompleteAsync(result2, _selectedSetup.SetupId);
+            result = await CompleteAsync(publish, _selectedSetup.SetupId);
         }
         catch (Exception ex)
         {

@@ -68,7 +68,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
         AddAxisToPointCommand      = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(AddAxisToPointAsync);
         RemoveAxisFromPointCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(RemoveAxisFromPointAsync);
         PointAxisEnabledCommand    = new RelayCommand(SaveSelectedPointPropertiesDeferred);
-        ExecutionModeCommand       = new RelayCommand(ExecutionMode);
+        ExecutionModeCommand       = new RelayCommand(ApplyExecutionMode);
 
         InitializeComponent();
 
@@ -396,7 +396,7 @@ public partial class PointStructureSettingsView : ThemedUserControl
         Dispatcher.BeginInvoke(SaveSelectedPointProperties);
     }
 
-    private void ExecutionMode()
+    private void ApplyExecutionMode()
     {
         if (_vm.SelectedPoint is null)
             return;
